@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the local SFTP server that both parts' settings files name: Debian's OpenSSH listening on
 # 127.0.0.1:2299 with password login for the user syncsides, and an Inbox and Outbox per part in its home.
-# Does nothing where the server already runs.
+# Its host key is sftp-host-key, whose fingerprint both settings files name. Does nothing where the server already runs.
 set -e
 PORT=2299
 SFTP_USER=syncsides
@@ -15,10 +15,11 @@ for part in quabebex cyrebex; do
   mkdir -p "/home/$SFTP_USER/$part/Inbox" "/home/$SFTP_USER/$part/Outbox"
 done
 chown -R "$SFTP_USER:" "/home/$SFTP_USER"
-ssh-keygen -A >/dev/null
+install -m 600 "$(dirname "$0")/sftp-host-key" /etc/ssh/ssh_host_syncsides_ed25519_key
 mkdir -p /run/sshd
 cat > /etc/ssh/sshd_config_syncsides <<CONF
 Port $PORT
+HostKey /etc/ssh/ssh_host_syncsides_ed25519_key
 ListenAddress 127.0.0.1
 PasswordAuthentication yes
 KbdInteractiveAuthentication no

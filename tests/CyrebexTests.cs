@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using CORE;
 using CORE.Logging;
 using CORE.Synchronizing;
 using Cyrebex.SyncSide;
@@ -55,7 +57,7 @@ namespace SyncSides.Tests
         }
 
         [Fact]
-        public void QueuedOrdersAreUploadedAsOneTsvAndABadOneBecomesError()
+        public async Task QueuedOrdersAreUploadedAsOneTsvAndABadOneBecomesError()
         {
             Setup();
             var settings = Common.Settings;
@@ -82,6 +84,21 @@ namespace SyncSides.Tests
                 var fields = lines[0].Split('\t').Zip(lines[1].Split('\t'), (name, value) => name + "=" + value).OrderBy(f => f, StringComparer.Ordinal);
                 Assert.Equal(new[] { "Key=O1", "facilityClientKey=LIMS1", "facilityLimsId=LIMS1", "testsSelected=COVID", "v9Tests=COVID" }, fields);
             }
+
+            var outbox = settings.Outbox;
+            settings.Outbox = "cyrebex/Missing";
+            try
+            {
+                _sync.DataAccess.SubmitNewOrder(good, good);
+                var upload = Task.Run(() => new ClientAccess());
+                Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(TimeSpan.FromSeconds(30))));
+                Assert.True(File.Exists(Path.Combine(Common.OutboxLocation, "O1.Order")));
+            }
+            finally
+            {
+                settings.Outbox = outbox;
+                File.Delete(Path.Combine(Common.OutboxLocation, "O1.Order"));
+            }
         }
 
         [Fact]
@@ -90,16 +107,24 @@ namespace SyncSides.Tests
             Setup();
             Assert.True(_sync.DataAccess.IsOnline().IsGood);
             var port = Common.Settings.Port;
+            var fingerprint = Common.Settings.HostKeyFingerprint;
             Common.Settings.Port = "1";
             try
             {
                 var offline = _sync.DataAccess.IsOnline();
                 Assert.False(offline.IsGood);
                 Assert.NotEmpty(offline.Message);
+                Common.SaveSettings();
+                Assert.Equal("1", FileStorage.LoadFromFile<AppSettings>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cyrebex.Settings.Json")).Port);
+                Common.Settings.Port = port;
+                Common.Settings.HostKeyFingerprint = "SHA256:another";
+                Assert.False(_sync.DataAccess.IsOnline().IsGood);
             }
             finally
             {
                 Common.Settings.Port = port;
+                Common.Settings.HostKeyFingerprint = fingerprint;
+                Common.SaveSettings();
             }
         }
 

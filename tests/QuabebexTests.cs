@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using CORE;
 using CORE.Enums;
 using CORE.Logging;
 using CORE.Synchronizing;
@@ -33,6 +35,7 @@ namespace SyncSides.Tests
             _core.Upsert("TestOrder", new TestOrderInfo { Key = "O1", FacilityKey = "F1", ContactKey = "GONE", ContactFirstName = "ann", ContactLastName = "Lee", PhysicianKey = "P9", PhysicianLastName = "Ray" }, false);
             _core.Upsert("TestOrder", new TestOrderInfo { Key = "O2", FacilityKey = "F2", ContactKey = "GONE2", PhysicianKey = "C1" }, false);
             _core.Upsert("TestOrder", new TestOrderInfo { Key = "O3", FacilityKey = "F1", ContactKey = "C1b", PhysicianKey = "C1" }, false);
+            _core.Upsert("TestOrder", new TestOrderInfo { Key = "O4", FacilityKey = "F1", ContactKey = "C1" }, false);
 
             Setup();
 
@@ -81,21 +84,35 @@ namespace SyncSides.Tests
             Assert.Null(_sync.UpdateCoreJournalItem(new JournalIndex { JournalRecordKey = "NONE.PDL5.1.2.pdf.Pending" }, null));
         }
 
+        private class Uploader : ClientAccess
+        {
+            public void Upload() { SendToFTP(null); }
+        }
+
         [Fact]
-        public void SubmitNewOrderUploadsToOutboxAndThrowsWhenOffline()
+        public async Task SubmitNewOrderUploadsToOutboxAndThrowsWhenOffline()
         {
             Setup();
             var settings = Common.Settings;
+            foreach (var old in Directory.GetFiles(Common.OutboxLocation)) File.Delete(old);
             var order = new Dictionary<string, object> { { "Key", "O8" }, { "v9Tests", "COVID" } };
             _sync.DataAccess.SubmitNewOrder(order, order);
+            File.WriteAllText(Path.Combine(Common.OutboxLocation, "O9.Order"), "{ \"key\": \"O9\", \"v9Tests\": \"FLU\", \"facilityLimsId\": \"L1\" }");
+            File.WriteAllText(Path.Combine(Common.OutboxLocation, "NOKEY.Order"), "{ \"v9Tests\": \"FLU\" }");
+            var upload = Task.Run(() => new Uploader().Upload());
+            Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(TimeSpan.FromSeconds(30))));
+            await upload;
             using (var server = TestServer.Open(settings.Address, settings.Port, settings.User, settings.Pass))
             {
                 var sent = server.ListDirectory(settings.Outbox).Single(f => f.Name.EndsWith("~O8.json"));
                 Assert.Matches(@"^InterPartner~CV19_LWP~AIMSPlatform~QBX~TEST~TEST~\d{14}~STOP~O8\.json$", sent.Name);
                 Assert.Contains("COVID", server.ReadAllText(sent.FullName));
                 server.DeleteFile(sent.FullName);
+                var batch = server.ListDirectory(settings.Outbox).Single(f => f.Name.EndsWith("~O9.json"));
+                Assert.Contains("L1", server.ReadAllText(batch.FullName));
+                server.DeleteFile(batch.FullName);
             }
-            Assert.Empty(Directory.GetFiles(Common.OutboxLocation));
+            Assert.Equal(new[] { "NOKEY.ERROR" }, Directory.GetFiles(Common.OutboxLocation).Select(Path.GetFileName));
 
             var port = settings.Port;
             settings.Port = "1";
@@ -116,16 +133,24 @@ namespace SyncSides.Tests
             Setup();
             Assert.True(_sync.DataAccess.IsOnline().IsGood);
             var port = Common.Settings.Port;
+            var fingerprint = Common.Settings.HostKeyFingerprint;
             Common.Settings.Port = "1";
             try
             {
                 var offline = _sync.DataAccess.IsOnline();
                 Assert.False(offline.IsGood);
                 Assert.NotEmpty(offline.Message);
+                Common.SaveSettings();
+                Assert.Equal("1", FileStorage.LoadFromFile<AppSettings>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "QUABEBEX.Settings.Json")).Port);
+                Common.Settings.Port = port;
+                Common.Settings.HostKeyFingerprint = "SHA256:another";
+                Assert.False(_sync.DataAccess.IsOnline().IsGood);
             }
             finally
             {
                 Common.Settings.Port = port;
+                Common.Settings.HostKeyFingerprint = fingerprint;
+                Common.SaveSettings();
             }
         }
 

@@ -265,18 +265,21 @@ namespace QUABEBEX.SyncSide
                 while (true)
                 {
                     var files = Directory.GetFiles(Common.OutboxLocation, $"*.Order");
+                    if (files.Length == 0)
+                        break;
 
                     List<Dictionary<String, Object>> jsons = new List<Dictionary<String, Object>>();
 
                     Int32 failures = 0;
                     foreach (String file in files)
                     {
-                        Dictionary<String, Object> fileBody = FileStorage.LoadFromFile<Dictionary<String, Object>>(file);
-
-                        String jsonKey = fileBody["key"].ToString();
-                        String sendingFileName = this.CreateSendingFileName(jsonKey);
+                        String sendingFileName = null;
                         try
                         {
+                            Dictionary<String, Object> fileBody = FileStorage.LoadFromFile<Dictionary<String, Object>>(file);
+
+                            String jsonKey = fileBody["key"].ToString();
+                            sendingFileName = this.CreateSendingFileName(jsonKey);
                             this.StripNotNeeded(fileBody);
                             FileStorage.DumpToFile(sendingFileName, fileBody);
                             MessageResponse fileResults = this.DataAccess.SendFile(sendingFileName);
@@ -296,8 +299,8 @@ namespace QUABEBEX.SyncSide
                                 /*Cleanup the file that was marked for upload so it gets attempted again.
                                  * Simplest, it was never sent, so lets clear it out so we can send the
                                  * original.*/
-                                File.Delete(file);
-                                File.Delete(sendingFileName);
+                                if (sendingFileName != null)
+                                    File.Delete(sendingFileName);
 
                                 throw new Exception($"FTP Offline with the following:" +
                                     $"\n\tError: {whyOffline.Message}" +

@@ -90,7 +90,7 @@ namespace QUABEBEX.SyncSide
 
         public static void SaveSettings()
         {
-            String filePath = Path.Combine(AppPath, SettingsFileName);
+            String filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
             FileStorage.DumpToFile(filePath, Settings);
         }
     }

@@ -8,6 +8,7 @@ namespace QUABEBEX.SyncSide
     {
         public String Address { get; set; }
         public String Port { get; set; }
+        public String HostKeyFingerprint { get; set; }
         public String Inbox { get; set; }
         public String Outbox { get; set; }
         public String User { get; set; }

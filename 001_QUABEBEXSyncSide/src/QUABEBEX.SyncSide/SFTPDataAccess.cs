@@ -18,6 +18,8 @@ namespace QUABEBEX.SyncSide
         private SftpClient Connect()
         {
             SftpClient client = new SftpClient(this._settings.Address, Int32.Parse(this._settings.Port), this._settings.User, this._settings.Pass);
+            /*Trust only the server whose host key has the fingerprint of the settings, as ssh-keygen -l prints it*/
+            client.HostKeyReceived += (sender, e) => e.CanTrust = "SHA256:" + e.FingerPrintSHA256 == this._settings.HostKeyFingerprint;
             client.Connect();
             return client;
         }

@@ -7,6 +7,7 @@ namespace Cyrebex.SyncSide
         //---Receiving ---
         public string Address { get; set; }
         public string Port { get; set; }
+        public string HostKeyFingerprint { get; set; }
         public string Inbox { get; set; }
         public string Outbox { get; set; }
 

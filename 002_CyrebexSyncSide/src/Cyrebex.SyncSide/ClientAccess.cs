@@ -321,6 +321,7 @@ namespace Cyrebex.SyncSide
                         RedoPendingFiles();
 
                     File.Delete(addOnReceivingFileName);
+                    if (!status.IsGood) break;
 
                 }
 

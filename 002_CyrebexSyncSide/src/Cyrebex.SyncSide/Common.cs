@@ -129,7 +129,7 @@ namespace Cyrebex.SyncSide
         /// </summary>
         public static void SaveSettings()
         {
-            string file = Path.Combine(AppPath, SettingsFileName);
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
             FileStorage.DumpToFile(file, Settings);
         }
     }

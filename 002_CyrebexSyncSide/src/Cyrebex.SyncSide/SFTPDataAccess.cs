@@ -18,6 +18,8 @@ namespace Cyrebex.SyncSide
         private SftpClient Connect()
         {
             var client = new SftpClient(_settings.Address, int.Parse(_settings.Port), _settings.User, _settings.Pass);
+            // Trust only the server whose host key has the fingerprint of the settings, as ssh-keygen -l prints it
+            client.HostKeyReceived += (sender, e) => e.CanTrust = "SHA256:" + e.FingerPrintSHA256 == _settings.HostKeyFingerprint;
             client.Connect();
             return client;
         }

@@ -240,8 +240,8 @@ namespace QUABEBEX.SyncSide
                 var to = Common.Core.Get<TestOrderInfo>("TestOrder", key);
                 //UPDATE Contact
                 var contactKey = to.ContactKey;
-                if (keySet.ContainsKey(contactKey)) to.ContactKey = keySet[contactKey];
-                else
+                if (contactKey != null && keySet.ContainsKey(contactKey)) to.ContactKey = keySet[contactKey];
+                else if (contactKey != null)
                 {
                     var c = Common.Core.Get<ContactInfo>("Contact", contactKey);
 
@@ -258,8 +258,8 @@ namespace QUABEBEX.SyncSide
 
                 //UPDATE Physician
                 contactKey = to.PhysicianKey;
-                if (keySet.ContainsKey(contactKey)) to.PhysicianKey = keySet[contactKey];
-                else
+                if (contactKey != null && keySet.ContainsKey(contactKey)) to.PhysicianKey = keySet[contactKey];
+                else if (contactKey != null)
                 {
                     var p = Common.Core.Get<ContactInfo>("Contact", contactKey);
 
@@ -316,12 +316,12 @@ namespace QUABEBEX.SyncSide
                     var fixedBali = false;
                     //UPDATE Contact
                     var contactKey = to.ContactKey;
-                    if (keySet.ContainsKey(contactKey))
+                    if (contactKey != null && keySet.ContainsKey(contactKey))
                     {
                         to.ContactKey = keySet[contactKey];
                         fixedBali = true;
                     }
-                    else
+                    else if (contactKey != null)
                     {
                         ContactInfo c = Common.Core.Get<ContactInfo>("Contact", contactKey);
                         if (c == null)
@@ -339,12 +339,12 @@ namespace QUABEBEX.SyncSide
 
                     //UPDATE Physician
                     contactKey = to.PhysicianKey;
-                    if (keySet.ContainsKey(contactKey))
+                    if (contactKey != null && keySet.ContainsKey(contactKey))
                     {
                         to.PhysicianKey = keySet[contactKey];
                         fixedBali = true;
                     }
-                    else
+                    else if (contactKey != null)
                     {
                         ContactInfo p = Common.Core.Get<ContactInfo>("Contact", contactKey);
                         if (p == null)
