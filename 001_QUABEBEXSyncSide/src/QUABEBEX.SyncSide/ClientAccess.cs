@@ -243,9 +243,9 @@ namespace QUABEBEX.SyncSide
             String childSecondPart = segments[9];
             String childKeyExt = segments[10];
             String childKeyOnly = childKeyExt.Split('.')[0];
-            String childKeyName = childKeyExt.Split('.')[1];
+            String childExtension = childKeyExt.Split('.')[1];
 
-            String reMappedFileName = $"{childFirstPart}.{childKeyOnly}.{childDateTime}.{childSecondPart}.{childKeyName}.Pending";
+            String reMappedFileName = $"{childFirstPart}.{childKeyOnly}.{childDateTime}.{childSecondPart}.{childExtension}.Pending";
 
             return reMappedFileName;
         }
@@ -268,9 +268,6 @@ namespace QUABEBEX.SyncSide
                     if (files.Length == 0)
                         break;
 
-                    List<Dictionary<String, Object>> jsons = new List<Dictionary<String, Object>>();
-
-                    Int32 failures = 0;
                     foreach (String file in files)
                     {
                         String sendingFileName = null;
@@ -288,8 +285,6 @@ namespace QUABEBEX.SyncSide
                                 throw new Exception($"Error: File Upload failed!\nError: {fileResults.Message}\nStack: ClientAccess.SendToFtp");
                             else
                                 File.Delete(file);
-
-                            failures += 1;
                         }
                         catch (Exception ex)
                         {

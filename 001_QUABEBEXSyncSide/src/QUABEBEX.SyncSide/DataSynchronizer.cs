@@ -281,9 +281,9 @@ namespace QUABEBEX.SyncSide
 
             foreach (var pair in keySet)
             {
-                var byeKeY = pair.Key;
+                var badKey = pair.Key;
                 var goodKey = pair.Value;
-                ReplaceAllOrdersWithContact(byeKeY, goodKey);
+                ReplaceAllOrdersWithContact(badKey, goodKey);
             }
         }
 
@@ -299,8 +299,8 @@ namespace QUABEBEX.SyncSide
             q.ResourceName = "TestOrder";
             q.Filters.Add(QueryFieldFilterInfo.IsNotNull("Key"));
             var keySet = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var keySet2 = FileStorage.LoadFromFile< Dictionary<string, string>>(@"T:\Temp\DC_KeySet.json");
-            foreach (var pair in keySet2) keySet.Add(pair.Key, pair.Value);
+            var savedKeySet = FileStorage.LoadFromFile< Dictionary<string, string>>(@"T:\Temp\DC_KeySet.json");
+            foreach (var pair in savedKeySet) keySet.Add(pair.Key, pair.Value);
 
             while (true)
             {
@@ -313,13 +313,13 @@ namespace QUABEBEX.SyncSide
                 foreach (var item in data)
                 {
                     TestOrderInfo to = ((JObject)item).ToObject<TestOrderInfo>();
-                    var fixedBali = false;
+                    var orderFixed = false;
                     //UPDATE Contact
                     var contactKey = to.ContactKey;
                     if (contactKey != null && keySet.ContainsKey(contactKey))
                     {
                         to.ContactKey = keySet[contactKey];
-                        fixedBali = true;
+                        orderFixed = true;
                     }
                     else if (contactKey != null)
                     {
@@ -327,7 +327,7 @@ namespace QUABEBEX.SyncSide
                         if (c == null)
                         {
                             if (!IsFacilityActive(to.FacilityKey)) continue;
-                            fixedBali = true;
+                            orderFixed = true;
                             c = GetOrAddReportingContactBaseOnOrder(to, keySet);
                             if (contactKey != c.Key)
                             {
@@ -342,7 +342,7 @@ namespace QUABEBEX.SyncSide
                     if (contactKey != null && keySet.ContainsKey(contactKey))
                     {
                         to.PhysicianKey = keySet[contactKey];
-                        fixedBali = true;
+                        orderFixed = true;
                     }
                     else if (contactKey != null)
                     {
@@ -350,7 +350,7 @@ namespace QUABEBEX.SyncSide
                         if (p == null)
                         {
                             if (!IsFacilityActive(to.FacilityKey)) continue;
-                            fixedBali = true;
+                            orderFixed = true;
                             p = GetOrAddPhysicianContactBaseOnOrder(to, keySet);
                             if (contactKey != p.Key)
                             {
@@ -359,7 +359,7 @@ namespace QUABEBEX.SyncSide
                             }
                         }
                     }
-                    if (fixedBali)
+                    if (orderFixed)
                     {
                         to.NeedsReSynced = true;
                         Common.Core.EntityUpdate("TestOrder", to);
@@ -373,9 +373,9 @@ namespace QUABEBEX.SyncSide
 
             foreach (var pair in keySet)
             {
-                var byeKeY = pair.Key;
+                var badKey = pair.Key;
                 var goodKey = pair.Value;
-                ReplaceAllOrdersWithContact(byeKeY, goodKey);
+                ReplaceAllOrdersWithContact(badKey, goodKey);
             }
         }
 

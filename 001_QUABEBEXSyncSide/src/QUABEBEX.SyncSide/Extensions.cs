@@ -34,9 +34,9 @@ namespace QUABEBEX.SyncSide
         public static string ToStringFromObject(this object obj)
         {
             if (obj == null) return "";
-            var blarg = obj.ToString().Trim();
-            if (blarg == "[]") return "";
-            return blarg;
+            var text = obj.ToString().Trim();
+            if (text == "[]") return "";
+            return text;
         }
 
         public static object NullToDbNull(this object obj)
