@@ -296,9 +296,9 @@ namespace Cyrebex.SyncSide
                             File.Move(file, pendingName);
                             cnt++;
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            Common.Logger.LogError("ERROR: " + ex3.Message + "\nFILE: " + file + "\nSTACK: " + ex3.StackTrace);
+                            Common.Logger.LogError("ERROR: " + ex.Message + "\nFILE: " + file + "\nSTACK: " + ex.StackTrace);
                             var errorName = Path.ChangeExtension(file, ".ERROR");
                             if (File.Exists(errorName)) File.Delete(errorName);
                             File.Move(file, errorName);
@@ -313,14 +313,14 @@ namespace Cyrebex.SyncSide
                     var jsonContent = FileStorage.Serialize(orders);
                     var addOnForReceivingFileName = Guid.NewGuid().ToString();
                     var fullNameOfFile = CreateSendingFileName(addOnForReceivingFileName);
-                    var addOnReceivingFileName = JsonToTSV(jsonContent, fullNameOfFile);
+                    var tsvFileName = JsonToTSV(jsonContent, fullNameOfFile);
                     var status = DataAccess.SendFile(fullNameOfFile);
                     if (status.IsGood)
                         CleanPendingFiles();
                     else
                         RedoPendingFiles();
 
-                    File.Delete(addOnReceivingFileName);
+                    File.Delete(tsvFileName);
                     if (!status.IsGood) break;
 
                 }

@@ -96,10 +96,10 @@ namespace Cyrebex.SyncSide
         {
             get
             {
-                string rp = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-                if (rp.StartsWith(@"file:\"))
-                    rp = rp.Substring(6);
-                return rp;
+                string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+                if (path.StartsWith(@"file:\"))
+                    path = path.Substring(6);
+                return path;
             }
         }
 
@@ -112,16 +112,16 @@ namespace Cyrebex.SyncSide
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SettingsFileName);
             
-            var oldValue = new AppSettings();
+            var settings = new AppSettings();
             if (File.Exists(file))
             {
-                oldValue = FileStorage.LoadFromFile<AppSettings>(file);
+                settings = FileStorage.LoadFromFile<AppSettings>(file);
             }
             else
             {
-                FileStorage.DumpToFile(file, oldValue);
+                FileStorage.DumpToFile(file, settings);
             }
-            return oldValue;
+            return settings;
         }
 
         /// <summary>

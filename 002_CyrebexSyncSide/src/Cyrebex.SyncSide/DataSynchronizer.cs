@@ -144,7 +144,7 @@ namespace Cyrebex.SyncSide
                 foreach (JObject jorder in res)
                 {
                     var order = jorder.ToObject<TestOrderInfo>();
-                    if (order.Status != 0) continue;
+                    if (order.Status != TestOrderStatus.Received) continue;
                     order.NeedsReSynced = true;
                     Common.Core.EntityUpdate("TestOrder", order);
                     orderCnt++;
@@ -178,7 +178,7 @@ namespace Cyrebex.SyncSide
             filter.ResourceName = "Facility";
             filter.Filters.Add(QueryFieldFilterInfo.IsNotNull("LimsId"));
 
-            var faclityCnt = 0;
+            var facilityCnt = 0;
             while (true)
             {
                 var facilitys = Common.Core.Query(filter);
@@ -187,9 +187,9 @@ namespace Cyrebex.SyncSide
                 {
                     break;
                 }
-                foreach (JObject jorder in res)
+                foreach (JObject jfacility in res)
                 {
-                    var facility = jorder.ToObject<FacilityInfo>();
+                    var facility = jfacility.ToObject<FacilityInfo>();
                     var theLimsKey = facility.LimsId;
 
                     facility.ClientKey = string.Empty;
@@ -200,7 +200,7 @@ namespace Cyrebex.SyncSide
                 //go to next page
                 filter.PageNumber = filter.PageNumber + 1;
             }
-            Common.Logger.LogEvent($"Completed - FixFacilitys Process for {Common.ClientId} did {faclityCnt} items.");
+            Common.Logger.LogEvent($"Completed - FixFacilitys Process for {Common.ClientId} did {facilityCnt} items.");
 
         }
 
