@@ -259,9 +259,9 @@ namespace Cyrebex.SyncSide
             var key = props[8]; //"O23317059";
             var stamp = props[9]; //"sha256-2b6913";
             var extStuff = props[10];  // pdf
-            var ext = extStuff.Split('.')[0];
+            var clientKey = extStuff.Split('.')[0];
             var onlyExt = extStuff.Split('.')[1];
-            string newFileNameOnly = key + "." + ext + "." + receivingEnvironment + "." + stamp + "." + onlyExt + ".Pending";
+            string newFileNameOnly = key + "." + clientKey + "." + receivingEnvironment + "." + stamp + "." + onlyExt + ".Pending";
             return newFileNameOnly;
         }
 
